@@ -1,0 +1,12 @@
+namespace My
+{
+    [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("MyTemplate", "8.0.0.0")]
+    internal class MyApplication : Microsoft.VisualBasic.ApplicationServices.ConsoleApplicationBase
+    {
+        [System.Diagnostics.DebuggerStepThrough()]
+        public MyApplication()
+        {
+        }
+    }
+}
