@@ -35,16 +35,20 @@ public class Del3Tests : IDisposable
         Assert.Equal(0, p.ExitCode);
     }
 
-    private static string Run(string stdin, params string[] args)
+    private static readonly string Exe = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "bin",
+        new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "del3.exe");
+
+    private static Process Start(string program, params string[] args)
     {
-        var exe = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "src", "bin",
-            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "del3.exe");
-        var psi = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardInput = true };
-        psi.ArgumentList.Add(exe);
+        var psi = new ProcessStartInfo(program) { RedirectStandardOutput = true, RedirectStandardInput = true };
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["MONO_IOMAP"] = "all";
-        using var p = Process.Start(psi)!;
-        p.StandardInput.Write(stdin);
+        return Process.Start(psi)!;
+    }
+
+    private static string Run(params string[] args)
+    {
+        using var p = Start("mono", [Exe, .. args]);
         p.StandardInput.Close();
         var output = p.StandardOutput.ReadToEnd();
         Assert.True(p.WaitForExit(30000), "del3 did not end");
@@ -56,7 +60,7 @@ public class Del3Tests : IDisposable
     [Fact]
     public void HelpPrintsBannerAndUsageAndDeletesNothing()
     {
-        var output = Run("", "/?", "/s", Win(_old));
+        var output = Run("/?", "/s", Win(_old));
         Assert.StartsWith("del3 v. 1.0.0.0 - ", output);
         Assert.Contains("del3 [/s] [/b] [/v] [/q] [/i] [/w] [drive:]path", output);
         Assert.True(Left("a.txt") && Left("sub/c.txt"));
@@ -65,15 +69,15 @@ public class Del3Tests : IDisposable
     [Fact]
     public void MissingOrUnknownPathIsReportedAndNothingDeleted()
     {
-        Assert.Contains("Path not passed as command line parameter: use /? for help", Run("", "/s"));
-        Assert.Contains("Path not passed as command line parameter: use /? for help", Run("", "/s", Win(_old) + "\\nothere"));
+        Assert.Contains("Path not passed as command line parameter: use /? for help", Run("/s"));
+        Assert.Contains("Path not passed as command line parameter: use /? for help", Run("/s", Win(_old) + "\\nothere"));
         Assert.True(Left("a.txt") && Left("sub/c.txt"));
     }
 
     [Fact]
     public void NoOptionDeletesTopLevelFilesOnly()
     {
-        var output = Run("", Win(_old));
+        var output = Run(Win(_old));
         Assert.Contains("Deleted 2 file(s)", output);
         Assert.DoesNotContain("folder(s)", output);
         Assert.False(Left("a.txt") || Left("b.txt"));
@@ -83,7 +87,7 @@ public class Del3Tests : IDisposable
     [Fact]
     public void SubfoldersOptionEmptiesTheFolder()
     {
-        var output = Run("", "/s", Win(_old));
+        var output = Run("/s", Win(_old));
         Assert.Contains("Deleted 5 file(s)", output);
         Assert.Contains("Deleted 2 folder(s)", output);
         Assert.True(Directory.Exists(_old));
@@ -93,14 +97,14 @@ public class Del3Tests : IDisposable
     [Fact]
     public void BaseOptionRemovesTheWholeTree()
     {
-        Assert.Contains("Deleted 1 folder(s)", Run("", "/b", Win(_old)));
+        Assert.Contains("Deleted 1 folder(s)", Run("/b", Win(_old)));
         Assert.False(Directory.Exists(_old));
     }
 
     [Fact]
     public void SimulateLogsAndDeletesNothing()
     {
-        var output = Run("", "/i", "/s", Win(_old));
+        var output = Run("/i", "/s", Win(_old));
         Assert.Contains("Now deleting all files in folder \"" + Win(_old) + "\\\"", output);
         Assert.Contains("Now deleting subfolder ", output);
         Assert.Contains("sub\\\"", output);
@@ -112,7 +116,7 @@ public class Del3Tests : IDisposable
     [Fact]
     public void VerboseLogsFoldersAndSubfolders()
     {
-        var output = Run("", "/v", "/s", Win(_old));
+        var output = Run("/v", "/s", Win(_old));
         Assert.Contains("Now deleting all files in folder", output);
         Assert.Contains("Now deleting subfolder", output);
         Assert.Empty(Directory.GetFileSystemEntries(_old));
@@ -123,11 +127,11 @@ public class Del3Tests : IDisposable
     {
         Chattr("+i", Path.Combine(_old, "sub", "c.txt"));
 
-        var stopped = Run("", "/s", Win(_old));
+        var stopped = Run("/s", Win(_old));
         Assert.Contains("Error Access", stopped);
         Assert.DoesNotContain("-----", stopped);
 
-        var output = Run("", "/s", "/g", Win(_old));
+        var output = Run("/s", "/g", Win(_old));
         Assert.Contains("Not deleted (because of errors) 1 file(s)", output);
         Assert.Contains("Not deleted (because of errors) 1 folder(s)", output);
         Assert.True(Left("sub/c.txt"));
@@ -137,7 +141,13 @@ public class Del3Tests : IDisposable
     [Fact]
     public void WaitPausesUntilAKeyComes()
     {
-        Assert.Contains("Press a key to exit...", Run("k", "/w", Win(_old)));
+        // Mono waits for a key only on a terminal, so del3 runs under script(1), which gives it one.
+        using var p = Start("script", "-qec", $"mono '{Exe}' /w '{Win(_old)}'", "/dev/null");
+        Assert.False(p.WaitForExit(3000), "del3 ended without a key");
+        p.StandardInput.Write("k");
+        p.StandardInput.Flush();
+        Assert.True(p.WaitForExit(30000), "del3 did not end after a key");
+        Assert.Contains("Press a key to exit...", p.StandardOutput.ReadToEnd());
         Assert.False(Left("a.txt"));
     }
 
@@ -148,7 +158,7 @@ public class Del3Tests : IDisposable
         Directory.CreateDirectory(Path.Combine(spaced, "inner"));
         File.WriteAllText(Path.Combine(spaced, "f.txt"), "f");
 
-        var output = Run("", "/S/V", Win(spaced) + "\"");
+        var output = Run("/S/V", Win(spaced) + "\"");
         Assert.Contains("Now deleting subfolder", output);
         Assert.Contains("Deleted 1 folder(s)", output);
         Assert.True(Directory.Exists(spaced));
