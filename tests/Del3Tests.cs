@@ -19,17 +19,12 @@ public class Del3Tests : IDisposable
             File.WriteAllText(Path.Combine(_old, f), f);
     }
 
-    public void Dispose()
-    {
-        Chattr("-i", Path.Combine(_old, "sub", "c.txt"));
-        Directory.Delete(_root, true);
-    }
+    public void Dispose() => Directory.Delete(_root, true);
 
     private static string Win(string path) => path.Replace('/', '\\');
 
     private static void Chattr(string flag, string file)
     {
-        if (!File.Exists(file)) return;
         using var p = Process.Start("chattr", new[] { flag, file });
         p.WaitForExit();
         Assert.Equal(0, p.ExitCode);
@@ -125,17 +120,24 @@ public class Del3Tests : IDisposable
     [Fact]
     public void IgnoreErrorsGoesOnPastAFileThatCannotBeDeleted()
     {
-        Chattr("+i", Path.Combine(_old, "sub", "c.txt"));
+        var locked = Path.Combine(_old, "sub", "c.txt");
+        Chattr("+i", locked);
+        try
+        {
+            var stopped = Run("/s", Win(_old));
+            Assert.Contains("Error Access", stopped);
+            Assert.DoesNotContain("-----", stopped);
 
-        var stopped = Run("/s", Win(_old));
-        Assert.Contains("Error Access", stopped);
-        Assert.DoesNotContain("-----", stopped);
-
-        var output = Run("/s", "/g", Win(_old));
-        Assert.Contains("Not deleted (because of errors) 1 file(s)", output);
-        Assert.Contains("Not deleted (because of errors) 1 folder(s)", output);
-        Assert.True(Left("sub/c.txt"));
-        Assert.False(Left("a.txt") || Left("sub/x.txt") || Left("sub2"));
+            var output = Run("/s", "/g", Win(_old));
+            Assert.Contains("Not deleted (because of errors) 1 file(s)", output);
+            Assert.Contains("Not deleted (because of errors) 1 folder(s)", output);
+            Assert.True(Left("sub/c.txt"));
+            Assert.False(Left("a.txt") || Left("sub/x.txt") || Left("sub2"));
+        }
+        finally
+        {
+            Chattr("-i", locked);
+        }
     }
 
     [Fact]
