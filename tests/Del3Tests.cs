@@ -75,6 +75,7 @@ public class Del3Tests : IDisposable
         var output = Run(Win(_old));
         Assert.Contains("Deleted 2 file(s)", output);
         Assert.DoesNotContain("folder(s)", output);
+        Assert.DoesNotContain("Now deleting file", output);
         Assert.False(Left("a.txt") || Left("b.txt"));
         Assert.True(Left("sub/c.txt") && Left("sub/deep/d.txt") && Left("sub2/e.txt"));
     }
@@ -114,6 +115,7 @@ public class Del3Tests : IDisposable
         var output = Run("/v", "/s", Win(_old));
         Assert.Contains("Now deleting all files in folder", output);
         Assert.Contains("Now deleting subfolder", output);
+        Assert.Contains("Now deleting file \"" + _old + "/sub/c.txt\"", output);
         Assert.Empty(Directory.GetFileSystemEntries(_old));
     }
 

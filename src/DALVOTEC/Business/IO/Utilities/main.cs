@@ -27,6 +27,7 @@ namespace DALVOTEC.Business.IO.Utilities
         const string separator = "-----------------------------------------------------------";
 
         private static bool _ignoreErrors = false;
+        private static bool _verbose = false;
         private static long _countDeletedFiles = 0L;
         private static long _countDeletedFolders = 0L;
         private static long _countNotDeletedFiles = 0L;
@@ -66,6 +67,7 @@ namespace DALVOTEC.Business.IO.Utilities
                     else if (Operators.CompareString(arg.Trim().ToLower(), verbose.Trim().ToLower(), false) == 0)
                     {
                         actions.Add(Action.Verbose);
+                        _verbose = true;
                     }
                     else if (Operators.CompareString(arg.Trim().ToLower(), quiet.Trim().ToLower(), false) == 0)
                     {
@@ -306,7 +308,7 @@ namespace DALVOTEC.Business.IO.Utilities
 
                             if (!actions.Contains(Action.Simulate))
                             {
-                                // Files are deleted first, so each one is logged and counted. The
+                                // Files are deleted first, so each one is counted, and logged with /v. The
                                 // remaining tree is then removed in one call.
                                 deleteFiles(subdirectory);
                                 deleteFolder(subdirectory);
@@ -393,7 +395,10 @@ namespace DALVOTEC.Business.IO.Utilities
                     // A file that has vanished since it was listed is skipped without counting it.
                     if (My.MyProject.Computer.FileSystem.FileExists(file))
                     {
-                        log("Now deleting file " + prepareName(file), true);
+                        if (_verbose)
+                        {
+                            log("Now deleting file " + prepareName(file), true);
+                        };
                         My.MyProject.Computer.FileSystem.DeleteFile(file);
                         _countDeletedFiles += 1L;
                     };
