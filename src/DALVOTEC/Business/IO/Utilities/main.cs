@@ -182,7 +182,6 @@ namespace DALVOTEC.Business.IO.Utilities
         /// <param name="appendTo"> the collection where to add the strings in command to split on</param>
         private static System.Collections.Generic.List<string> splitCommand(string command, System.Collections.Generic.List<string> appendTo)
         {
-            System.Collections.Generic.List<string> indexer = appendTo;
             string param;
 
             try
@@ -197,11 +196,11 @@ namespace DALVOTEC.Business.IO.Utilities
                     // dropped.
                     if (param.Length == 1)
                     {
-                        indexer.Add("/" + param);
+                        appendTo.Add("/" + param);
                     }
                     else if (param.Length > 0)
                     {
-                        indexer.Add(param);
+                        appendTo.Add(param);
                     };
                 }
             }
@@ -210,7 +209,7 @@ namespace DALVOTEC.Business.IO.Utilities
                 throw exc;
             }
 
-            return indexer;
+            return appendTo;
         }
 
         /// <summary>
