@@ -260,7 +260,6 @@ namespace DALVOTEC.Business.IO.Utilities
 
         private static void navigate(string basePath, System.Collections.Generic.List<Action> actions)
         {
-            string subdirectory;
             try
             {
                 basePath = preparePath(basePath);
@@ -297,9 +296,8 @@ namespace DALVOTEC.Business.IO.Utilities
 
                         // Only direct subfolders are visited. Deleting one removes everything
                         // under it, so deeper levels are counted only through their parent folder.
-                        foreach (string itemLoopVariable in My.MyProject.Computer.FileSystem.GetDirectories(basePath))
+                        foreach (string subdirectory in My.MyProject.Computer.FileSystem.GetDirectories(basePath))
                         {
-                            subdirectory = itemLoopVariable;
                             if (actions.Contains(Action.Verbose) || actions.Contains(Action.Simulate))
                             {
                                 log("Now deleting subfolder " + prepareName(preparePath(subdirectory)), true);
